@@ -59,6 +59,9 @@ namespace XdeltaCreator
                     stream.CopyTo(fileStream);
             }
 
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(tempPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
             return tempPath;
         }
 

@@ -56,9 +56,9 @@ namespace XdeltaLibrary
 
         private static string getFilePath(string originalPath, string originalFolder)
         {
-            // Strips the "folder\" prefix with a plain text replace; the folder must match exactly
-            // as written, including case, or the full path is stored.
-            return originalPath.Replace(originalFolder + "\\", "");
+            // Strips the "folder" prefix and its separator with a plain text replace; the folder
+            // must match exactly as written, including case, or the full path is stored.
+            return originalPath.Replace(originalFolder + Path.DirectorySeparatorChar, "");
         }
     }
 }

@@ -1,0 +1,118 @@
+using System.Security.Cryptography;
+using Newtonsoft.Json.Linq;
+using XdeltaLibrary;
+using Xunit;
+
+// The tests share the extracted tempP.exe in the working folder and XdeltaManager's static events.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace XdeltaLibrary.Tests
+{
+    public class XdeltaManagerTests : IDisposable
+    {
+        private readonly string root = Directory.CreateTempSubdirectory("xdelta").FullName;
+        private readonly List<string> infos = new List<string>();
+        private readonly List<string> errors = new List<string>();
+        private readonly List<int> progress = new List<int>();
+
+        public XdeltaManagerTests()
+        {
+            XdeltaManager.outputData += onData;
+            XdeltaManager.outputError += onError;
+            XdeltaManager.outputProgress += onProgress;
+            write("orig/a.txt", "uno");
+            write("orig/sub/b.txt", "dos");
+            write("orig/d.txt", "cuatro");
+            write("mod/a.txt", "uno modificado");
+            write("mod/sub/b.txt", "dos modificado");
+            write("mod/d.txt", "cuatro modificado");
+            write("mod/c.txt", "tres");
+        }
+
+        public void Dispose()
+        {
+            XdeltaManager.outputData -= onData;
+            XdeltaManager.outputError -= onError;
+            XdeltaManager.outputProgress -= onProgress;
+            Directory.Delete(root, true);
+        }
+
+        private void onData(XdeltaManager.XdeltaInfo message) => infos.Add(message.name);
+        private void onError(string message) => errors.Add(message);
+        private void onProgress(int value) => progress.Add(value);
+
+        private string at(string path) => Path.Combine(root, path);
+
+        private void write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(at(path)));
+            File.WriteAllText(at(path), text);
+        }
+
+        private void create()
+        {
+            XdeltaManager.createXdelta(at("orig"), at("mod"), at("out"));
+            infos.Clear();
+            errors.Clear();
+        }
+
+        [Fact]
+        public void createWritesPatchesAndListOfOriginals()
+        {
+            XdeltaManager.createXdelta(at("orig"), at("mod"), at("out"));
+
+            Assert.True(File.Exists(at("out/xdelta/a.txt.xdelta")));
+            Assert.True(File.Exists(at("out/xdelta/sub/b.txt.xdelta")));
+            Assert.False(File.Exists(at("out/xdelta/c.txt.xdelta")));
+            Assert.Contains(errors, e => e.Contains(at("orig/c.txt")) && e.Contains("no existe"));
+            var listed = JArray.Parse(File.ReadAllText(at("out/data.json")))
+                .ToDictionary(entry => (string)entry["path"], entry => (string)entry["md5"]);
+            Assert.Equal(3, listed.Count);
+            Assert.Equal(Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(at("orig/sub/b.txt")))), listed["sub/b.txt"]);
+        }
+
+        [Fact]
+        public void applyRebuildsModifiedFiles()
+        {
+            create();
+
+            XdeltaManager.applyXdelta(at("orig"), at("out/data.json"), at("new"), true);
+
+            foreach (string file in new[] { "a.txt", "sub/b.txt", "d.txt" })
+                Assert.Equal(File.ReadAllBytes(at("mod/" + file)), File.ReadAllBytes(at("new/" + file)));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void getJsonDataListsPaths()
+        {
+            create();
+
+            List<string> paths = XdeltaManager.getJsonData(at("out/data.json"));
+
+            paths.Sort(StringComparer.Ordinal);
+            Assert.Equal(new[] { "a.txt", "d.txt", "sub/b.txt" }, paths);
+        }
+
+        [Theory]
+        [InlineData("json", "No existe el archivo")]
+        [InlineData("path", "Ruta no válida")]
+        [InlineData("md5", "no coincide el Md5")]
+        public void applyStopsBeforeWritingOnBadInput(string fault, string message)
+        {
+            create();
+            string json = at("out/data.json");
+            if (fault == "json")
+                json = at("out/missing.json");
+            if (fault == "path")
+                File.WriteAllText(json, "[{\"path\":\"a.txt\",\"md5\":\"\"},{\"path\":\"../x\",\"md5\":\"\"}]");
+            if (fault == "md5")
+                File.AppendAllText(at("orig/a.txt"), "!");
+
+            XdeltaManager.applyXdelta(at("orig"), json, at("new"), true);
+
+            Assert.Contains(errors, e => e.Contains(message));
+            Assert.False(Directory.Exists(at("new")));
+        }
+    }
+}
