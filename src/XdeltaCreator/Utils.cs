@@ -85,8 +85,17 @@ namespace XdeltaCreator
 
             if (verbose)
             {
-                process.OutputDataReceived += (sender, args) => outputData?.Invoke(new XdeltaManager.XdeltaInfo(args.Data));
-                process.ErrorDataReceived += (sender, args) => outputError?.Invoke(args.Data);
+                // The end of each stream arrives as a null line, which is not passed on.
+                process.OutputDataReceived += (sender, args) =>
+                {
+                    if (!string.IsNullOrEmpty(args.Data))
+                        outputData?.Invoke(new XdeltaManager.XdeltaInfo(args.Data));
+                };
+                process.ErrorDataReceived += (sender, args) =>
+                {
+                    if (!string.IsNullOrEmpty(args.Data))
+                        outputError?.Invoke(args.Data);
+                };
             }
 
             process.Start();

@@ -5,8 +5,8 @@ namespace XdeltaLibrary
     public delegate void progressDelegate(int progress);
 
     /// <summary>
-    /// Public entry point; it forwards info, progress and error events from the creator and
-    /// applicator to its own static events.
+    /// Public entry point; it forwards info, progress and error events from the creator, the
+    /// applicator and Utils to its own static events.
     /// </summary>
     public static class XdeltaManager
     {
@@ -21,6 +21,17 @@ namespace XdeltaLibrary
         static public string xdeltaFolder = "xdelta";
         static public string xdeltaExt = ".xdelta";
 
+        static XdeltaManager()
+        {
+            XdeltaCreator.outputData += receiveInfoData;
+            XdeltaCreator.outputError += receiveError;
+            XdeltaApplicator.outputData += receiveInfoData;
+            XdeltaApplicator.outputProgress += receiveProgress;
+            XdeltaApplicator.outputError += receiveError;
+            global::XdeltaCreator.Utils.outputData += receiveInfoData;
+            global::XdeltaCreator.Utils.outputError += receiveError;
+        }
+
         public struct XdeltaInfo
         {
             public string name;
@@ -34,19 +45,12 @@ namespace XdeltaLibrary
         public static void createXdelta(string originalFolder, string modifyFolder, string outputFolder)
         {
             XdeltaCreator xdeltaCreator = new XdeltaCreator();
-            // Handlers are added on every call and never removed, so repeated calls forward each
-            // message more than once.
-            XdeltaCreator.outputData += receiveInfoData;
-            XdeltaCreator.outputError += receiveError;
             xdeltaCreator.create(originalFolder, modifyFolder, outputFolder);
         }
 
         public static void applyXdelta(string originalFolder, string jsonFile, string outputFolder, bool verbose = true)
         {
             XdeltaApplicator xdeltaApplicator = new XdeltaApplicator();
-            XdeltaApplicator.outputData += receiveInfoData;
-            XdeltaApplicator.outputProgress += receiveProgress;
-            XdeltaApplicator.outputError += receiveError;
             xdeltaApplicator.apply(originalFolder, jsonFile, outputFolder, verbose);
         }
 

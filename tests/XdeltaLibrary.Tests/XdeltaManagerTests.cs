@@ -81,6 +81,28 @@ namespace XdeltaLibrary.Tests
             foreach (string file in new[] { "a.txt", "sub/b.txt", "d.txt" })
                 Assert.Equal(File.ReadAllBytes(at("mod/" + file)), File.ReadAllBytes(at("new/" + file)));
             Assert.Empty(errors);
+            Assert.DoesNotContain(infos, string.IsNullOrEmpty);
+        }
+
+        [Fact]
+        public void applyForwardsXdelta3Complaints()
+        {
+            create();
+            using (FileStream patch = File.OpenWrite(at("out/xdelta/a.txt.xdelta")))
+                patch.SetLength(10);
+
+            XdeltaManager.applyXdelta(at("orig"), at("out/data.json"), at("new"), true);
+
+            Assert.Contains(errors, e => e.StartsWith("xdelta3: nothing to output"));
+        }
+
+        [Fact]
+        public void eachCreateReportsEachMessageOnce()
+        {
+            XdeltaManager.createXdelta(at("orig"), at("mod"), at("out"));
+            XdeltaManager.createXdelta(at("orig"), at("mod"), at("out"));
+
+            Assert.All(infos.Concat(errors).GroupBy(message => message), group => Assert.Equal(2, group.Count()));
         }
 
         [Fact]
