@@ -50,9 +50,8 @@ namespace XdeltaLibrary
                 return;
 
             string currentProgram = Utils.loadResource("XdeltaLibrary.Resources.xdelta3.exe");
-            // Integer division: with 3 files each step adds 33, so progress ends at 99, not 100.
-            int progressPerStep = fileDatas.Count > 0 ? 100 / fileDatas.Count : 100;
-            int currentProgress = 0;
+            // Each step reports the share of listed files applied so far: 3 files give 33, 66, 100.
+            int appliedFiles = 0;
             foreach (JsonEditor.FileData fileData in fileDatas)
             {
                 string xdeltaFile = getXdeltaPath(jsonFile, fileData.path);
@@ -68,8 +67,8 @@ namespace XdeltaLibrary
 
                 applyPatch(currentProgram, origFile, xdeltaFile, newFile, verbose);
 
-                currentProgress += progressPerStep;
-                outputProgress?.Invoke(currentProgress);
+                appliedFiles++;
+                outputProgress?.Invoke(appliedFiles * 100 / fileDatas.Count);
             }
 
             // Deleting the extracted executable here means the next run extracts it again.

@@ -82,6 +82,7 @@ namespace XdeltaLibrary.Tests
                 Assert.Equal(File.ReadAllBytes(at("mod/" + file)), File.ReadAllBytes(at("new/" + file)));
             Assert.Empty(errors);
             Assert.DoesNotContain(infos, string.IsNullOrEmpty);
+            Assert.Equal(new[] { 33, 66, 100 }, progress);
         }
 
         [Fact]
