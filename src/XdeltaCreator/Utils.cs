@@ -38,12 +38,12 @@ namespace XdeltaCreator
 
         public static string loadResource(string resource)
         {
-            // The executable is always extracted to a fixed name in the current directory, so an
-            // existing file there is reused as-is instead of being rewritten.
+            // The executable is always extracted to a fixed name in the current directory; an
+            // existing file there is removed and written anew from the embedded resource.
             string tempPath = Path.Combine(Directory.GetCurrentDirectory(), "tempP.exe");
             if (File.Exists(tempPath))
             {
-                return tempPath;
+                File.Delete(tempPath);
             }
 
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
@@ -65,7 +65,7 @@ namespace XdeltaCreator
             return tempPath;
         }
 
-        public static void ProcessStart(string ExecutablePath, string sArgs, bool verbose = false)
+        public static bool ProcessStart(string ExecutablePath, string sArgs, bool verbose = false)
         {
             var startInfo = new ProcessStartInfo();
             startInfo.FileName = ExecutablePath;
@@ -80,7 +80,7 @@ namespace XdeltaCreator
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
 
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo = startInfo;
 
             if (verbose)
@@ -106,7 +106,8 @@ namespace XdeltaCreator
                 process.BeginErrorReadLine();
             }
 
-            // Blocks until xdelta3 exits, so patches are produced one at a time.
+            // Blocks until xdelta3 exits, so patches are produced one at a time; its exit code tells
+            // whether it succeeded.
             process.WaitForExit();
 
             if (verbose)
@@ -114,6 +115,8 @@ namespace XdeltaCreator
                 process.CancelOutputRead();
                 process.CancelErrorRead();
             }
+
+            return process.ExitCode == 0;
         }
     }
 }

@@ -56,9 +56,8 @@ namespace XdeltaLibrary
 
         private static string getFilePath(string originalPath, string originalFolder)
         {
-            // Strips the "folder" prefix and its separator with a plain text replace; the folder
-            // must match exactly as written, including case, or the full path is stored.
-            return originalPath.Replace(originalFolder + Path.DirectorySeparatorChar, "");
+            // The path below the original folder, whether or not the folder ends in a separator.
+            return Path.GetRelativePath(originalFolder, originalPath);
         }
     }
 }

@@ -65,7 +65,11 @@ namespace XdeltaLibrary
                 string origFile = Path.Combine(originalFolder, fileData.path);
                 outputData?.Invoke(new XdeltaInfo("Creando archivo " + Path.GetFileName(newFile)));
 
-                applyPatch(currentProgram, origFile, xdeltaFile, newFile, verbose);
+                if (!applyPatch(currentProgram, origFile, xdeltaFile, newFile, verbose))
+                {
+                    outputError?.Invoke("No se pudo crear el archivo " + Path.GetFileName(newFile));
+                    continue;
+                }
 
                 appliedFiles++;
                 outputProgress?.Invoke(appliedFiles * 100 / fileDatas.Count);
@@ -106,7 +110,7 @@ namespace XdeltaLibrary
             return true;
         }
 
-        private static void applyPatch(string program, string origFile, string xdeltaFile, string outFile, bool verbose = true)
+        private static bool applyPatch(string program, string origFile, string xdeltaFile, string outFile, bool verbose = true)
         {
             // An existing output is never overwritten; "a.txt" becomes "a_New.txt" instead.
             if (File.Exists(outFile))
@@ -116,7 +120,7 @@ namespace XdeltaLibrary
 
             string args = " -d -s \"" + origFile + "\" \"" + xdeltaFile + "\" \"" + outFile + "\"";
 
-            global::XdeltaCreator.Utils.ProcessStart(program, args, verbose);
+            return global::XdeltaCreator.Utils.ProcessStart(program, args, verbose);
         }
 
         private static void progressXdelta(int progress)

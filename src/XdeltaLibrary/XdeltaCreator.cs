@@ -27,9 +27,8 @@ namespace XdeltaLibrary
             List<string> validOriginalFiles = new List<string>();
             foreach (string file in files)
             {
-                // Maps a path by text replacement of the folder prefix; the folder string has to
-                // appear in the enumerated path exactly as given.
-                string originalFile = file.Replace(modifyFolder, originalFolder);
+                // Maps a path by its place below the modified folder.
+                string originalFile = Path.Combine(originalFolder, Path.GetRelativePath(modifyFolder, file));
                 if (!File.Exists(originalFile))
                 {
                     outputError?.Invoke("El archivo " + originalFile + " no existe, por lo tanto no se puede crear el .xdelta");
@@ -39,7 +38,11 @@ namespace XdeltaLibrary
                 string xdeltaOutput = getXdeltaOutput(file, modifyFolder, outputFolder);
 
                 outputData?.Invoke(new XdeltaInfo("Creando archivo " + xdeltaOutput));
-                createPatch(originalFile, file, xdeltaOutput);
+                if (!createPatch(originalFile, file, xdeltaOutput))
+                {
+                    outputError?.Invoke("No se pudo crear el archivo " + xdeltaOutput);
+                    continue;
+                }
                 outputData?.Invoke(new XdeltaInfo("Archivo " + xdeltaOutput + " creado correctamente."));
 
                 // Only originals that had a patch built are listed, so files new in the modified
@@ -50,7 +53,7 @@ namespace XdeltaLibrary
             JsonEditor.create(validOriginalFiles, outputFolder, originalFolder);
         }
 
-        private static void createPatch(string origFile, string modFile, string outFile)
+        private static bool createPatch(string origFile, string modFile, string outFile)
         {
             string program = global::XdeltaCreator.Utils.loadResource("XdeltaLibrary.Resources.xdelta3.exe");
 
@@ -61,14 +64,14 @@ namespace XdeltaLibrary
 
             string args = " -s \"" + origFile + "\" \"" + modFile + "\" \"" + outFile + "\"";
 
-            global::XdeltaCreator.Utils.ProcessStart(program, args);
+            return global::XdeltaCreator.Utils.ProcessStart(program, args);
         }
 
         private string getXdeltaOutput(string path, string modFolder, string outFolder)
         {
             // For example "mod\sub\a.bin" becomes "out\xdelta\sub\a.bin.xdelta", the layout that
             // getXdeltaPath on the applying side expects.
-            return path.Replace(modFolder, Path.Combine(outFolder, XdeltaManager.xdeltaFolder)) + XdeltaManager.xdeltaExt;
+            return Path.Combine(outFolder, XdeltaManager.xdeltaFolder, Path.GetRelativePath(modFolder, path)) + XdeltaManager.xdeltaExt;
         }
 
         private void checkAndRemoveOldFiles(string outFolder)

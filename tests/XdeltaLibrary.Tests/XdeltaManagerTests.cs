@@ -59,15 +59,35 @@ namespace XdeltaLibrary.Tests
         [Fact]
         public void createWritesPatchesAndListOfOriginals()
         {
-            XdeltaManager.createXdelta(at("orig"), at("mod"), at("out"));
+            // Run from the folders' parent with relative names, one with a trailing separator,
+            // beside a stale tempP.exe, with a path that repeats a folder name and a link that
+            // xdelta3 cannot read.
+            write("tempP.exe", "no es xdelta3");
+            write("orig/orig/mod.txt", "cinco");
+            write("mod/orig/mod.txt", "cinco modificado");
+            write("orig/e.txt", "seis");
+            File.CreateSymbolicLink(at("mod/e.txt"), at("ninguno"));
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(root);
+            try
+            {
+                XdeltaManager.createXdelta("orig/", "mod", "out");
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
 
             Assert.True(File.Exists(at("out/xdelta/a.txt.xdelta")));
             Assert.True(File.Exists(at("out/xdelta/sub/b.txt.xdelta")));
+            Assert.True(File.Exists(at("out/xdelta/orig/mod.txt.xdelta")));
             Assert.False(File.Exists(at("out/xdelta/c.txt.xdelta")));
-            Assert.Contains(errors, e => e.Contains(at("orig/c.txt")) && e.Contains("no existe"));
+            Assert.Contains(errors, e => e.Contains(Path.Combine("orig", "c.txt")) && e.Contains("no existe"));
+            Assert.Contains("No se pudo crear el archivo " + Path.Combine("out", "xdelta", "e.txt.xdelta"), errors);
+            Assert.DoesNotContain(infos, i => i.Contains("e.txt.xdelta creado"));
             var listed = JArray.Parse(File.ReadAllText(at("out/data.json")))
                 .ToDictionary(entry => (string)entry["path"], entry => (string)entry["md5"]);
-            Assert.Equal(3, listed.Count);
+            Assert.Equal(new[] { "a.txt", "d.txt", "orig/mod.txt", "sub/b.txt" }, listed.Keys.Order(StringComparer.Ordinal));
             Assert.Equal(Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(at("orig/sub/b.txt")))), listed["sub/b.txt"]);
         }
 
@@ -95,6 +115,7 @@ namespace XdeltaLibrary.Tests
             XdeltaManager.applyXdelta(at("orig"), at("out/data.json"), at("new"), true);
 
             Assert.Contains(errors, e => e.StartsWith("xdelta3: nothing to output"));
+            Assert.Contains("No se pudo crear el archivo a.txt", errors);
         }
 
         [Fact]
