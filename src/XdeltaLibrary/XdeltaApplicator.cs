@@ -22,7 +22,7 @@ namespace XdeltaLibrary
             }
 
             // The patch folder is assumed to be named "xdelta" and to sit next to the JSON file.
-            string xdeltaFolder = jsonFile.Replace(Path.GetFileName(jsonFile), "xdelta");
+            string xdeltaFolder = jsonFile.Replace(Path.GetFileName(jsonFile), XdeltaManager.xdeltaFolder);
             if (!Directory.Exists(xdeltaFolder))
             {
                 outputError?.Invoke("No existe la carpeta " + xdeltaFolder);
