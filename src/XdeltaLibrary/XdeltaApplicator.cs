@@ -120,7 +120,7 @@ namespace XdeltaLibrary
 
             string args = " -d -s \"" + origFile + "\" \"" + xdeltaFile + "\" \"" + outFile + "\"";
 
-            return global::XdeltaCreator.Utils.ProcessStart(program, args, verbose);
+            return Utils.ProcessStart(program, args, verbose);
         }
 
         private static void progressXdelta(int progress)
