@@ -30,10 +30,10 @@ namespace XdeltaCreator
 
         public static bool checkMD5(string path, string md5)
         {
-            string editorMD5 = getMD5(path);
+            string fileMD5 = getMD5(path);
             // Ordinal-style comparison of the stored hash against the computed one; the stored
             // value must already be lowercase hex or the check fails.
-            return md5.CompareTo(editorMD5) == 0;
+            return md5.CompareTo(fileMD5) == 0;
         }
 
         public static string loadResource(string resource)
