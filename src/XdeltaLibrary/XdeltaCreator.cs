@@ -24,6 +24,7 @@ namespace XdeltaLibrary
             checkAndRemoveOldFiles(outputFolder);
 
             string[] files = Directory.GetFiles(modifyFolder, "*.*", SearchOption.AllDirectories);
+            string program = global::XdeltaCreator.Utils.loadResource("XdeltaLibrary.Resources.xdelta3.exe");
             List<string> validOriginalFiles = new List<string>();
             foreach (string file in files)
             {
@@ -38,7 +39,7 @@ namespace XdeltaLibrary
                 string xdeltaOutput = getXdeltaOutput(file, modifyFolder, outputFolder);
 
                 outputData?.Invoke(new XdeltaInfo("Creando archivo " + xdeltaOutput));
-                if (!createPatch(originalFile, file, xdeltaOutput))
+                if (!createPatch(program, originalFile, file, xdeltaOutput))
                 {
                     outputError?.Invoke("No se pudo crear el archivo " + xdeltaOutput);
                     continue;
@@ -53,10 +54,8 @@ namespace XdeltaLibrary
             JsonEditor.create(validOriginalFiles, outputFolder, originalFolder);
         }
 
-        private static bool createPatch(string origFile, string modFile, string outFile)
+        private static bool createPatch(string program, string origFile, string modFile, string outFile)
         {
-            string program = global::XdeltaCreator.Utils.loadResource("XdeltaLibrary.Resources.xdelta3.exe");
-
             if (File.Exists(outFile))
                 File.Delete(outFile);
 
